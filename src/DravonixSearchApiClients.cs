@@ -17,7 +17,7 @@ public interface IDravonixSearchDocumentsClient
         IReadOnlyList<string> documentIds,
         CancellationToken cancellationToken = default);
 
-    Task<SearchDocumentData> GetAsync(
+    Task<SearchDocumentData?> GetAsync(
         string indexId,
         string documentId,
         CancellationToken cancellationToken = default);
@@ -25,7 +25,7 @@ public interface IDravonixSearchDocumentsClient
     /// <summary>
     /// Paging is offset based: from is the first position to return and size the page length.
     /// </summary>
-    Task<SearchDocumentPage> ListAsync(
+    Task<SearchDocumentPage?> ListAsync(
         string indexId,
         int from = 0,
         int size = 20,
@@ -42,7 +42,7 @@ public interface IDravonixSearchIndexesClient
         IndexSchema schema,
         CancellationToken cancellationToken = default);
 
-    Task<IndexInfo> GetAsync(string indexId, CancellationToken cancellationToken = default);
+    Task<IndexInfo?> GetAsync(string indexId, CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<IndexInfo>> ListAsync(CancellationToken cancellationToken = default);
 

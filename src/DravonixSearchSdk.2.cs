@@ -8,7 +8,7 @@ namespace Dravonix.Sdk.Search;
 /// Instantiated only by the container, which the analyzer cannot see.
 /// </summary>
 [SuppressMessage("Performance", "CA1812:Avoid uninstantiated internal classes", Justification = "Used by DravonixSearchSdk.")]
-internal sealed class DravonixSearchSdk(
+public sealed partial class DravonixSearchSdk(
     IDravonixTransport transport,
     Lazy<IDravonixSearchIndexesClient> indexesLazy,
     Lazy<IDravonixSearchDocumentsClient> documentsLazy,

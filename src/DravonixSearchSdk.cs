@@ -5,24 +5,20 @@ using Dravonix.Sdk.Search.Models;
 
 namespace Dravonix.Sdk.Search;
 
-public sealed class DravonixSearchSdk : IDravonixSearchSdk
+public sealed partial class DravonixSearchSdk : IDravonixSearchSdk
 {
     /// <summary>
     /// All three clients share this one transport instance.
     /// </summary>
     public DravonixSearchSdk(IDravonixTransport transport)
+        : this(
+            transport,
+            new Lazy<IDravonixSearchIndexesClient>(() => new DravonixSearchIndexesClient(transport)),
+            new Lazy<IDravonixSearchDocumentsClient>(() => new DravonixSearchDocumentsClient(transport)),
+            new Lazy<IDravonixSearchQueriesClient>(() => new DravonixSearchQueriesClient(transport)))
     {
         ArgumentNullException.ThrowIfNull(transport);
-        Indexes = new DravonixSearchIndexesClient(transport);
-        Documents = new DravonixSearchDocumentsClient(transport);
-        Queries = new DravonixSearchQueriesClient(transport);
     }
-
-    public IDravonixSearchIndexesClient Indexes { get; }
-
-    public IDravonixSearchDocumentsClient Documents { get; }
-
-    public IDravonixSearchQueriesClient Queries { get; }
 }
 
 public sealed class DravonixSearchIndexesClient : IDravonixSearchIndexesClient
