@@ -331,9 +331,9 @@ internal static class SearchGuard
         {
             throw new DravonixSdkException("RESOURCE_LIMIT_EXCEEDED", $"Page size must be between 1 and {MaxPageSize}.");
         }
-        // Here only the offset is bounded, inclusively: from 10,000 is accepted with any valid
-        // size.
-        if (page.From < 0 || page.From > MaxResultWindow)
+        // As in listing, the last row reached is bounded: from 9,980 with size 20 ends at 10,000
+        // and passes, while from 10,000 is rejected with any size.
+        if (page.From < 0 || page.From > MaxResultWindow - page.Size)
         {
             throw new DravonixSdkException("RESOURCE_LIMIT_EXCEEDED", "Deep pagination is not supported; page.from is bounded.");
         }

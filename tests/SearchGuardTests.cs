@@ -43,7 +43,7 @@ public sealed class SearchGuardTests(StubServer server) : IClassFixture<StubServ
     }
 
     [Fact]
-    public async Task Listing_bounds_the_last_row_and_querying_bounds_the_offset()
+    public async Task Listing_and_querying_bound_the_last_row()
     {
         await _sdk.Indexes.CreateAsync("paging", new IndexSchema([new("title", SearchFieldType.FullText)]));
         Task Query(int from, int size) => _sdk.Queries.QueryAsync("paging", new SearchQueryRequest(new MatchQueryNode("title", "x"), Page: new PageRequest(from, size)));
@@ -56,8 +56,8 @@ public sealed class SearchGuardTests(StubServer server) : IClassFixture<StubServ
 
         await Rejected("RESOURCE_LIMIT_EXCEEDED", () => Query(0, 101));
         await Rejected("RESOURCE_LIMIT_EXCEEDED", () => Query(-1, 20));
-        await Rejected("RESOURCE_LIMIT_EXCEEDED", () => Query(10_001, 20));
-        await Query(10_000, 100);
+        await Rejected("RESOURCE_LIMIT_EXCEEDED", () => Query(10_000, 20));
+        await Query(9_980, 20);
     }
 
     [Fact]
