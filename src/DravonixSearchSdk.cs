@@ -280,7 +280,7 @@ internal static class SearchGuard
 
             // Vector fields need Dimensions in 1..4096 and a Metric; every other type must leave
             // both unset.
-            if (field.Type == Models.SearchFieldType.Vector)
+            if (field.Type == SearchFieldType.Vector)
             {
                 if (field.Dimensions is null || field.Dimensions <= 0)
                 {
@@ -383,18 +383,18 @@ internal static class SearchGuard
             return;
         }
 
-        if (node is AndQueryNode and2)
+        if (node is AndQueryNode andNode)
         {
-            foreach (var child in and2.Clauses)
+            foreach (var child in andNode.Clauses)
             {
                 ValidateNodeBounds(child);
             }
             return;
         }
 
-        if (node is OrQueryNode or2)
+        if (node is OrQueryNode orNode)
         {
-            foreach (var child in or2.Clauses)
+            foreach (var child in orNode.Clauses)
             {
                 ValidateNodeBounds(child);
             }
